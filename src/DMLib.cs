@@ -319,18 +319,15 @@ namespace DMLib
                 {
                     while (reader.Read())
                     {
-                        if (reader.NodeType == XmlNodeType.Element)
+                        while (reader.NodeType == XmlNodeType.Element && reader.LocalName.ToLower() == "name")
                         {
-                            if (reader.LocalName.ToLower() == "name")
+                            // ReadInnerXml moves the reader past the whole element onto the node
+                            // after it, which may be the next "name" element, so the loop checks
+                            // that node before Read moves on.
+                            var hehe = reader.ReadInnerXml();
+                            if (!hehe.ToLower().Contains("stance."))
                             {
-                                // ReadInnerXml moves the reader past the whole element, so the
-                                // next Read continues after it and nested content is not visited
-                                // again.
-                                var hehe = reader.ReadInnerXml();
-                                if (!hehe.ToLower().Contains("stance."))
-                                {
-                                    r.Add(hehe);
-                                }
+                                r.Add(hehe);
                             }
                         }
                     }

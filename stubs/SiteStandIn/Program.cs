@@ -155,7 +155,7 @@ namespace SiteStandIn
                     string[] parts = path.Split('/');
                     var product = Site["products"]!.AsArray().FirstOrDefault(p => (string?)p!["id"] == parts[2]);
                     return product != null && parts.Length == 5 && parts[3] == product["folder"]!.ToString()
-                        ? (200, "<index>\n" + string.Concat(product["triggers"]!.AsArray().Select(t => "<name>" + (string?)t + "</name>\n")) + "</index>", "")
+                        ? (200, "<index>" + string.Concat(product["triggers"]!.AsArray().Select(t => "<name>" + (string?)t + "</name>")) + "</index>", "")
                         : (404, "", "");
                 case ("secure", "/login/login/") when method == "POST":
                     var form = HttpUtility.ParseQueryString(body);
