@@ -68,8 +68,9 @@ namespace DMLib
             {
                 result = 0;
             }
-            catch (WebException)
+            catch (WebException ex)
             {
+                ex.Response?.Close();
                 result = 0;
             }
 
@@ -103,8 +104,9 @@ namespace DMLib
                 {
                     result = 0;
                 }
-                catch (WebException)
+                catch (WebException ex)
                 {
+                    ex.Response?.Close();
                     result = 0;
                 }
             }
@@ -210,7 +212,7 @@ namespace DMLib
         /// </summary>
         public static bool Login(string UserName, string Password)
         {
-            string stringData = "POSTDATA=sauce=&avatarname=" + UserName + "&password=" + Password + "&password_strength=strong&sendto=";
+            string stringData = "POSTDATA=sauce=&avatarname=" + WebUtility.UrlEncode(UserName) + "&password=" + WebUtility.UrlEncode(Password) + "&password_strength=strong&sendto=";
 
             var cookieContainer = new CookieContainer();
 
@@ -230,17 +232,19 @@ namespace DMLib
             {
                 stream.Write(arr, 0, arr.Length);
             }
-            HttpWebResponse result = (HttpWebResponse)request.GetResponse();
-            // Only cookies set by this one response are examined, and the first matching name ends
-            // the loop with true.
-            foreach (Cookie tmp in result.Cookies)
+            using (HttpWebResponse result = (HttpWebResponse)request.GetResponse())
             {
-                if (tmp != null)
+                // Only cookies set by this one response are examined, and the first matching name
+                // ends the loop with true.
+                foreach (Cookie tmp in result.Cookies)
                 {
-                    if (tmp.Name == "login_interstitial_seen")
+                    if (tmp != null)
                     {
-                        LoginCookie = cookieContainer;
-                        return true;
+                        if (tmp.Name == "login_interstitial_seen")
+                        {
+                            LoginCookie = cookieContainer;
+                            return true;
+                        }
                     }
                 }
             }
@@ -271,10 +275,12 @@ namespace DMLib
                 {
                     if (ex.Status == WebExceptionStatus.ProtocolError && ex.Response != null)
                     {
-                        HttpWebResponse resp = (HttpWebResponse)ex.Response;
-                        if (resp.StatusCode == HttpStatusCode.NotFound)
+                        using (HttpWebResponse resp = (HttpWebResponse)ex.Response)
                         {
-                            result = "Error";
+                            if (resp.StatusCode == HttpStatusCode.NotFound)
+                            {
+                                result = "Error";
+                            }
                         }
                     }
                 }
@@ -304,6 +310,10 @@ namespace DMLib
                     {
                         data = stream.ReadToEnd();
                     }
+                }
+                catch (WebException ex)
+                {
+                    ex.Response?.Close();
                 }
                 catch { }
                 // i advances only on failure, so the loop stops at the first folder that answers.

@@ -48,7 +48,7 @@ namespace DMLib.Tests
             CookieContainer before = login.LoginCookie;
             Assert.False(login.Login("Alice", "wrong"));
             Assert.Same(before, login.LoginCookie);
-            Assert.True(login.Login("Bruno", "rosebud"));
+            Assert.True(login.Login("Bruno", "rose&bud+50%"));
             Assert.NotSame(before, login.LoginCookie);
             Assert.Equal(2, login.LoginCookie.Count);
         }
