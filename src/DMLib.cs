@@ -298,7 +298,7 @@ namespace DMLib
         /// </summary>
         public static List<string> ProductTriggers(string PID)
         {
-            List<string> r = new List<string>();
+            List<string> triggers = new List<string>();
             string data = null;
             int i = 0;
             do
@@ -334,15 +334,15 @@ namespace DMLib
                             // ReadInnerXml moves the reader past the whole element onto the node
                             // after it, which may be the next "name" element, so the loop checks
                             // that node before Read moves on.
-                            var hehe = reader.ReadInnerXml();
-                            if (!hehe.ToLower().Contains("stance."))
+                            var triggerName = reader.ReadInnerXml();
+                            if (!triggerName.ToLower().Contains("stance."))
                             {
-                                r.Add(hehe);
+                                triggers.Add(triggerName);
                             }
                         }
                     }
                 }
-                return r;
+                return triggers;
             }
             return null;
         }
