@@ -37,9 +37,9 @@ namespace DMLib
                 {
                     using (Stream stream = response.GetResponseStream())
                     {
-                        using (StreamReader streamir = new StreamReader(stream))
+                        using (StreamReader streamReader = new StreamReader(stream))
                         {
-                            string data = streamir.ReadToEnd();
+                            string data = streamReader.ReadToEnd();
                             HtmlAgilityPack.HtmlDocument doc = new HtmlAgilityPack.HtmlDocument();
                             doc.LoadHtml(data);
                             // First strategy: the profile page holds an anchor whose href ends in
@@ -90,8 +90,8 @@ namespace DMLib
                             {
                                 // For a final URL ending in "12345_abc.jpg", removing the folder
                                 // prefix and splitting on '_' gives "12345" as the first piece.
-                                string[] temp = response.ResponseUri.ToString().Replace("http://userimages-akm.imvu.com/catalog/includes/modules/phpbb2/images/avatars/", "").Split('_');
-                                result = Convert.ToInt32(temp[0]);
+                                string[] fileNameParts = response.ResponseUri.ToString().Replace("http://userimages-akm.imvu.com/catalog/includes/modules/phpbb2/images/avatars/", "").Split('_');
+                                result = Convert.ToInt32(fileNameParts[0]);
                             }
                             else
                             {
@@ -148,7 +148,7 @@ namespace DMLib
         public static Array getBIO(int CID, CookieContainer IMVUCookie)
         {
             string result = null;
-            string[] aviinfo = new string[22];
+            string[] bio = new string[22];
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://www.imvu.com/api/avatarcard.php?cid=" + CID.ToString() + "&viewer_cid=" + CID.ToString());
             request.CookieContainer = IMVUCookie;
             using (StreamReader stream = new StreamReader(request.GetResponse().GetResponseStream()))
@@ -160,30 +160,30 @@ namespace DMLib
             if(!String.IsNullOrEmpty(result) && !result.ToLower().Contains("no avatar"))
             {
                 JObject aviInfo = JObject.Parse(result);
-                aviinfo[0] = (string)aviInfo["avname"];
-                aviinfo[1] = (string)aviInfo["url"];
-                aviinfo[2] = (string)aviInfo["avpic_url"];
-                aviinfo[3] = (string)aviInfo["registered"];
-                aviinfo[4] = (string)aviInfo["last_login"];
-                aviinfo[5] = (string)aviInfo["interests"]["full_text_string"]["raw_tag"];
-                aviinfo[6] = (string)aviInfo["dating"]["relationship_status"];
-                aviinfo[7] = (string)aviInfo["dating"]["orientation"];
-                aviinfo[8] = (string)aviInfo["dating"]["looking_for"];
-                aviinfo[9] = (string)aviInfo["gender"];
-                aviinfo[10] = (string)aviInfo["age"];
-                aviinfo[11] = (string)aviInfo["tagline"];
-                aviinfo[12] = (string)aviInfo["location"];
-                aviinfo[13] = (string)aviInfo["country_code"];
-                aviinfo[14] = (string)aviInfo["badge_count"];
-                aviinfo[15] = (string)aviInfo["badge_level"];
-                aviinfo[16] = (string)aviInfo["online"];
-                aviinfo[17] = (string)aviInfo["availability"];
-                aviinfo[18] = (string)aviInfo["show_ap"];
-                aviinfo[19] = (string)aviInfo["show_vip"];
-                aviinfo[20] = (string)aviInfo["is_creator"];
-                aviinfo[21] = (string)aviInfo["cid"];
+                bio[0] = (string)aviInfo["avname"];
+                bio[1] = (string)aviInfo["url"];
+                bio[2] = (string)aviInfo["avpic_url"];
+                bio[3] = (string)aviInfo["registered"];
+                bio[4] = (string)aviInfo["last_login"];
+                bio[5] = (string)aviInfo["interests"]["full_text_string"]["raw_tag"];
+                bio[6] = (string)aviInfo["dating"]["relationship_status"];
+                bio[7] = (string)aviInfo["dating"]["orientation"];
+                bio[8] = (string)aviInfo["dating"]["looking_for"];
+                bio[9] = (string)aviInfo["gender"];
+                bio[10] = (string)aviInfo["age"];
+                bio[11] = (string)aviInfo["tagline"];
+                bio[12] = (string)aviInfo["location"];
+                bio[13] = (string)aviInfo["country_code"];
+                bio[14] = (string)aviInfo["badge_count"];
+                bio[15] = (string)aviInfo["badge_level"];
+                bio[16] = (string)aviInfo["online"];
+                bio[17] = (string)aviInfo["availability"];
+                bio[18] = (string)aviInfo["show_ap"];
+                bio[19] = (string)aviInfo["show_vip"];
+                bio[20] = (string)aviInfo["is_creator"];
+                bio[21] = (string)aviInfo["cid"];
             }
-            return aviinfo;
+            return bio;
         }
     }
     /// <summary>
@@ -236,11 +236,11 @@ namespace DMLib
             {
                 // Only cookies set by this one response are examined, and the first matching name
                 // ends the loop with true.
-                foreach (Cookie tmp in result.Cookies)
+                foreach (Cookie cookie in result.Cookies)
                 {
-                    if (tmp != null)
+                    if (cookie != null)
                     {
-                        if (tmp.Name == "login_interstitial_seen")
+                        if (cookie.Name == "login_interstitial_seen")
                         {
                             LoginCookie = cookieContainer;
                             return true;
