@@ -119,7 +119,6 @@ namespace DMLib
         /// </summary>
         public static string getDP(int CID, CookieContainer IMVUCookie)
         {
-            string result;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://client-dynamic.imvu.com/api/avatarcard.php?cid=" + CID +"&viewer_cid=123456");
             request.CookieContainer = IMVUCookie;
             string json = null;
@@ -135,8 +134,7 @@ namespace DMLib
             
             // The picture URL is read from the top-level "avpic_url" token of the parsed card.
             aviInfo = JObject.Parse(json);
-            result = aviInfo.SelectToken("avpic_url").ToString();
-            return result;
+            return aviInfo.SelectToken("avpic_url").ToString();
         }
         /// <summary>
         /// Returns a 22-slot string array in a fixed order: name, url, picture, registered, last
